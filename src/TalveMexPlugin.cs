@@ -296,7 +296,7 @@ namespace TalveMex
             Item bk_lava_fire = new("bk_weapons", "bk_ironspear_fire", "assets");
             bk_lava_fire.Crafting.Add(CraftingTable.Forge, 4);
             bk_lava_fire.RequiredItems.Add("ElderBark", 10);
-            bk_lava_fire.RequiredItems.Add("Bronze", 20);
+            bk_lava_fire.RequiredItems.Add("Iron", 20);
             bk_lava_fire.RequiredItems.Add("bk_red_bar", 6);
             bk_lava_fire.RequiredUpgradeItems.Add("ElderBark", 5);
             bk_lava_fire.RequiredUpgradeItems.Add("Iron", 10);

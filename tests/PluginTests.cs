@@ -122,6 +122,7 @@ public class PluginTests
                 recipe.m_resources.Select(r => $"{r.m_resItem.name} {r.m_amount}+{r.m_amountPerLevel}")));
         Assert.Equal("forge 1: FineWood 10+5, Bronze 8+2, SwordBronze 1+0", recipes["bk_elven_sword"]);
         Assert.Equal("forge 8: BlackMetal 20+5, TrophyGoblinKing 2+1, YggdrasilWood 10+4", recipes["bk_lava_claymore"]);
+        Assert.Equal("forge 4: ElderBark 10+5, Iron 20+10, bk_red_bar 6+2", recipes["bk_ironspear_fire"]);
         Assert.Equal("powderstation 1: bk_red_liquid 2+0, bk_white_powder 1+0", recipes["bk_red_powder"]);
         Assert.Equal("powderstation 2: bk_green_powder 1+0, SurtlingCore 1+0", recipes["bk_core_green"]);
         Assert.Equal(29 + 11, recipes.Count);
