@@ -153,15 +153,15 @@ namespace TalveMex
             bk_lava_claymore.RequiredUpgradeItems.Add("YggdrasilWood", 4);
             bk_lava_claymore.Snapshot();
             //Fire Sword - Bronze
-            Item bk_spirt_sword = new("bk_weapons", "bk_sword_surtling", "assets");
-            bk_spirt_sword.Crafting.Add(CraftingTable.Forge, 1);
-            bk_spirt_sword.RequiredItems.Add("Bronze", 8);
-            bk_spirt_sword.RequiredItems.Add("bk_red_powder", 2);
-            bk_spirt_sword.RequiredItems.Add("Wood", 10);
-            bk_spirt_sword.RequiredUpgradeItems.Add("Bronze", 2);
-            bk_spirt_sword.RequiredUpgradeItems.Add("bk_red_powder", 1);
-            bk_spirt_sword.RequiredUpgradeItems.Add("Wood", 5);
-            bk_spirt_sword.Snapshot();
+            Item bk_sword_surtling = new("bk_weapons", "bk_sword_surtling", "assets");
+            bk_sword_surtling.Crafting.Add(CraftingTable.Forge, 1);
+            bk_sword_surtling.RequiredItems.Add("Bronze", 8);
+            bk_sword_surtling.RequiredItems.Add("bk_red_powder", 2);
+            bk_sword_surtling.RequiredItems.Add("Wood", 10);
+            bk_sword_surtling.RequiredUpgradeItems.Add("Bronze", 2);
+            bk_sword_surtling.RequiredUpgradeItems.Add("bk_red_powder", 1);
+            bk_sword_surtling.RequiredUpgradeItems.Add("Wood", 5);
+            bk_sword_surtling.Snapshot();
             //Ice Sword - Bronze
             Item bk_frozen_sword = new("bk_weapons", "bk_sword_freeze", "assets");
             bk_frozen_sword.Crafting.Add(CraftingTable.Forge, 1);
@@ -213,15 +213,15 @@ namespace TalveMex
             bk_fireironsword.RequiredUpgradeItems.Add("ElderBark", 5);
             bk_fireironsword.Snapshot();
             //Poison Spear
-            Item bk_bone_blade = new("bk_weapons", "bk_spear_poison", "assets");
-            bk_bone_blade.Crafting.Add(CraftingTable.Forge, 1);
-            bk_bone_blade.RequiredItems.Add("Wood", 10);
-            bk_bone_blade.RequiredItems.Add("Bronze", 5);
-            bk_bone_blade.RequiredItems.Add("bk_green_powder", 3);
-            bk_bone_blade.RequiredUpgradeItems.Add("Wood", 5);
-            bk_bone_blade.RequiredUpgradeItems.Add("Bronze", 2);
-            bk_bone_blade.RequiredUpgradeItems.Add("bk_green_powder", 1);
-            bk_bone_blade.Snapshot();
+            Item bk_spear_poison = new("bk_weapons", "bk_spear_poison", "assets");
+            bk_spear_poison.Crafting.Add(CraftingTable.Forge, 1);
+            bk_spear_poison.RequiredItems.Add("Wood", 10);
+            bk_spear_poison.RequiredItems.Add("Bronze", 5);
+            bk_spear_poison.RequiredItems.Add("bk_green_powder", 3);
+            bk_spear_poison.RequiredUpgradeItems.Add("Wood", 5);
+            bk_spear_poison.RequiredUpgradeItems.Add("Bronze", 2);
+            bk_spear_poison.RequiredUpgradeItems.Add("bk_green_powder", 1);
+            bk_spear_poison.Snapshot();
             //Ice Spear
             Item bk_frozen_spear = new("bk_weapons", "bk_spear_ice", "assets");
             bk_frozen_spear.Crafting.Add(CraftingTable.Forge, 1);
@@ -293,15 +293,15 @@ namespace TalveMex
             bk_ice_spear.RequiredUpgradeItems.Add("bk_blue_bar", 2);
             bk_ice_spear.Snapshot();
             //FireIronspear
-            Item bk_lava_fire = new("bk_weapons", "bk_ironspear_fire", "assets");
-            bk_lava_fire.Crafting.Add(CraftingTable.Forge, 4);
-            bk_lava_fire.RequiredItems.Add("ElderBark", 10);
-            bk_lava_fire.RequiredItems.Add("Iron", 20);
-            bk_lava_fire.RequiredItems.Add("bk_red_bar", 6);
-            bk_lava_fire.RequiredUpgradeItems.Add("ElderBark", 5);
-            bk_lava_fire.RequiredUpgradeItems.Add("Iron", 10);
-            bk_lava_fire.RequiredUpgradeItems.Add("bk_red_bar", 2);
-            bk_lava_fire.Snapshot();
+            Item bk_ironspear_fire = new("bk_weapons", "bk_ironspear_fire", "assets");
+            bk_ironspear_fire.Crafting.Add(CraftingTable.Forge, 4);
+            bk_ironspear_fire.RequiredItems.Add("ElderBark", 10);
+            bk_ironspear_fire.RequiredItems.Add("Iron", 20);
+            bk_ironspear_fire.RequiredItems.Add("bk_red_bar", 6);
+            bk_ironspear_fire.RequiredUpgradeItems.Add("ElderBark", 5);
+            bk_ironspear_fire.RequiredUpgradeItems.Add("Iron", 10);
+            bk_ironspear_fire.RequiredUpgradeItems.Add("bk_red_bar", 2);
+            bk_ironspear_fire.Snapshot();
             //Ice_Knife
             Item bk_frozen_knife = new("bk_weapons", "bk_knife_frozen", "assets");
             bk_frozen_knife.Crafting.Add(CraftingTable.Forge, 1);
@@ -333,35 +333,35 @@ namespace TalveMex
             bk_lava_dagger.RequiredUpgradeItems.Add("FineWood", 3);
             bk_lava_dagger.Snapshot();
             //Fire_Iron_Knife
-            Item bk_frozen_dagger = new("bk_weapons", "bk_ironknife_fire", "assets");
-            bk_frozen_dagger.Crafting.Add(CraftingTable.Forge, 4);
-            bk_frozen_dagger.RequiredItems.Add("bk_red_bar", 4);
-            bk_frozen_dagger.RequiredItems.Add("Iron", 15);
-            bk_frozen_dagger.RequiredItems.Add("ElderBark", 10);
-            bk_frozen_dagger.RequiredUpgradeItems.Add("bk_red_bar", 2);
-            bk_frozen_dagger.RequiredUpgradeItems.Add("Iron", 7);
-            bk_frozen_dagger.RequiredUpgradeItems.Add("ElderBark", 5);
-            bk_frozen_dagger.Snapshot();
+            Item bk_ironknife_fire = new("bk_weapons", "bk_ironknife_fire", "assets");
+            bk_ironknife_fire.Crafting.Add(CraftingTable.Forge, 4);
+            bk_ironknife_fire.RequiredItems.Add("bk_red_bar", 4);
+            bk_ironknife_fire.RequiredItems.Add("Iron", 15);
+            bk_ironknife_fire.RequiredItems.Add("ElderBark", 10);
+            bk_ironknife_fire.RequiredUpgradeItems.Add("bk_red_bar", 2);
+            bk_ironknife_fire.RequiredUpgradeItems.Add("Iron", 7);
+            bk_ironknife_fire.RequiredUpgradeItems.Add("ElderBark", 5);
+            bk_ironknife_fire.Snapshot();
             //Ice_Iron_Knife
-            Item bk_venomdagger = new("bk_weapons", "bk_ironknife_ice", "assets");
-            bk_venomdagger.Crafting.Add(CraftingTable.Forge, 4);
-            bk_venomdagger.RequiredItems.Add("bk_blue_bar", 4);
-            bk_venomdagger.RequiredItems.Add("Iron", 15);
-            bk_venomdagger.RequiredItems.Add("ElderBark", 10);
-            bk_venomdagger.RequiredUpgradeItems.Add("bk_blue_bar", 2);
-            bk_venomdagger.RequiredUpgradeItems.Add("Iron", 7);
-            bk_venomdagger.RequiredUpgradeItems.Add("ElderBark", 5);
-            bk_venomdagger.Snapshot();
+            Item bk_ironknife_ice = new("bk_weapons", "bk_ironknife_ice", "assets");
+            bk_ironknife_ice.Crafting.Add(CraftingTable.Forge, 4);
+            bk_ironknife_ice.RequiredItems.Add("bk_blue_bar", 4);
+            bk_ironknife_ice.RequiredItems.Add("Iron", 15);
+            bk_ironknife_ice.RequiredItems.Add("ElderBark", 10);
+            bk_ironknife_ice.RequiredUpgradeItems.Add("bk_blue_bar", 2);
+            bk_ironknife_ice.RequiredUpgradeItems.Add("Iron", 7);
+            bk_ironknife_ice.RequiredUpgradeItems.Add("ElderBark", 5);
+            bk_ironknife_ice.Snapshot();
             // Poison_Iron_Knife
-            Item bk_lava_dualdagger = new("bk_weapons", "bk_ironknife_poison", "assets");
-            bk_lava_dualdagger.Crafting.Add(CraftingTable.Forge, 4);
-            bk_lava_dualdagger.RequiredItems.Add("bk_green_bar", 4);
-            bk_lava_dualdagger.RequiredItems.Add("Iron", 15);
-            bk_lava_dualdagger.RequiredItems.Add("ElderBark", 10);
-            bk_lava_dualdagger.RequiredUpgradeItems.Add("bk_green_bar", 2);
-            bk_lava_dualdagger.RequiredUpgradeItems.Add("Iron", 7);
-            bk_lava_dualdagger.RequiredUpgradeItems.Add("ElderBark", 5);
-            bk_lava_dualdagger.Snapshot();
+            Item bk_ironknife_poison = new("bk_weapons", "bk_ironknife_poison", "assets");
+            bk_ironknife_poison.Crafting.Add(CraftingTable.Forge, 4);
+            bk_ironknife_poison.RequiredItems.Add("bk_green_bar", 4);
+            bk_ironknife_poison.RequiredItems.Add("Iron", 15);
+            bk_ironknife_poison.RequiredItems.Add("ElderBark", 10);
+            bk_ironknife_poison.RequiredUpgradeItems.Add("bk_green_bar", 2);
+            bk_ironknife_poison.RequiredUpgradeItems.Add("Iron", 7);
+            bk_ironknife_poison.RequiredUpgradeItems.Add("ElderBark", 5);
+            bk_ironknife_poison.Snapshot();
 
             // ELEMENT POWDER STATION
             // Build Hammer
