@@ -454,10 +454,9 @@ namespace TalveMex
             Item bk_green_bar = new("bk_crafting", "bk_green_bar");
             Item bk_red_bar = new("bk_crafting", "bk_red_bar");
 
-            Assembly assembly = Assembly.GetExecutingAssembly();
             // Applies every Harmony patch class in this assembly, including the version-check
             // prefix on ZNet.OnNewConnection.
-            _harmony.PatchAll(assembly);
+            _harmony.PatchAll(Assembly.GetExecutingAssembly());
             SetupWatcher();
         }
 
